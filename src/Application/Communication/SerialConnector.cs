@@ -154,7 +154,7 @@ namespace cyvora
             EmptyBuffers();
             _serialPort.Write(command);
 
-            return ReadMeasurementRawBlocksWithExternalTimeout(timeout, "X");
+            return ReadMeasurementRawBlocksWithExternalTimeout(timeout, cancelCommand);
         }
 
         

@@ -43,7 +43,7 @@ namespace cyvora.Utilities
         public ushort ComputeChecksum(byte[] bytes, int offset, int length)
         {
             var crc = initialValue;
-            for (var i = offset; i < length; ++i)
+            for (var i = offset; i < offset + length; ++i)
             {
                 crc = (ushort)((crc << 8) ^ table[((crc >> 8) ^ (0xFF & bytes[i]))]);
             }

@@ -11,7 +11,7 @@ namespace cyvora.Utilities
         {
             try
             {
-                Process.Start(url);
+                Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
                 return true;
             }
             catch(ObjectDisposedException e)
