@@ -41,7 +41,7 @@ namespace cyvora.Tests
             Assert.Equal(Path.Combine(appData, "Resources", "error.html"), HelperFunctions.getResourcePathFromApplicationData("error.html"));
         }
 
-        [Fact]
+        [Fact, System.Runtime.Versioning.SupportedOSPlatform("linux")]
         public void OpenUrlHandsTheUrlToTheDesktopOpener()
         {
             var bin = Directory.CreateTempSubdirectory("cyvora-opener").FullName;
