@@ -8,6 +8,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
+using cyvora.Utilities;
 
 namespace HandheldSimulator
 {
@@ -72,23 +73,10 @@ namespace HandheldSimulator
             close(_master);
         }
 
-        // CRC-16/CCITT (poly 0x1021, start 0xFFFF), bit by bit.
-        private static ushort Crc(byte[] data, int count)
-        {
-            ushort crc = 0xFFFF;
-            for (var i = 0; i < count; i++)
-            {
-                crc ^= (ushort)(data[i] << 8);
-                for (var bit = 0; bit < 8; bit++)
-                    crc = (ushort)((crc & 0x8000) != 0 ? (crc << 1) ^ 0x1021 : crc << 1);
-            }
-            return crc;
-        }
-
         // Appends the CRC of the content (all but the last two bytes) to the body, high byte first.
         private static byte[] Seal(byte[] body)
         {
-            var crc = Crc(body, body.Length - 2);
+            var crc = Crc16Ccitt.Instance.ComputeChecksum(body, 0, body.Length - 2);
             body[body.Length - 2] = (byte)(crc >> 8);
             body[body.Length - 1] = (byte)crc;
             return body;
@@ -170,7 +158,7 @@ namespace HandheldSimulator
             var body = Receive((first << 8) | second[0]);
             if (body == null)
                 return;
-            if (body.Length >= 2 && Crc(body, body.Length) == 0)
+            if (body.Length >= 2 && Crc16Ccitt.Instance.ComputeChecksum(body) == 0)
             {
                 Firmware.AddRange(new ArraySegment<byte>(body, 0, body.Length - 2));
                 Send(new byte[] { 0, 6 });
@@ -230,7 +218,7 @@ namespace HandheldSimulator
             Encoding.ASCII.GetBytes("CYV042").CopyTo(body, 0);
             for (var i = 6; i < 11; i++)
                 body[i] = (byte)(0x10 * i + 1);
-            var serialCrc = (ushort)(Crc(body, 11) ^ (WrongSerialCrc ? 1 : 0));
+            var serialCrc = (ushort)(Crc16Ccitt.Instance.ComputeChecksum(body, 0, 11) ^ (WrongSerialCrc ? 1 : 0));
             body[11] = (byte)(serialCrc >> 8);
             body[12] = (byte)serialCrc;
             body[13] = 1;
