@@ -43,6 +43,8 @@ namespace HandheldSimulator
         public int MeasurementFrameSize { get; set; } = 64;
         public bool WrongSerialCrc { get; set; }
         public int BrokenFrame { get; set; } = -1;
+        public string VersionText { get; set; }
+        public int SendLimit { get; set; } = int.MaxValue;
 
         // What the device received
         public float[] Thresholds { get; private set; }
@@ -95,6 +97,9 @@ namespace HandheldSimulator
         {
             lock (_writeLock)
             {
+                if (data.Length > SendLimit)
+                    Array.Resize(ref data, SendLimit);
+                SendLimit -= data.Length;
                 for (var done = 0; done < data.Length;)
                 {
                     var rest = new byte[data.Length - done];
@@ -158,19 +163,23 @@ namespace HandheldSimulator
             var body = Receive((first << 8) | second[0]);
             if (body == null)
                 return;
-            if (body.Length >= 2 && Crc16Ccitt.Instance.ComputeChecksum(body) == 0)
-            {
+            var ok = body.Length >= 2 && Crc16Ccitt.Instance.ComputeChecksum(body) == 0;
+            if (ok)
                 Firmware.AddRange(new ArraySegment<byte>(body, 0, body.Length - 2));
-                Send(new byte[] { 0, 6 });
-            }
-            else
-                Send(new byte[] { 0, 21 });
+            // the answer comes byte by byte, as from a slow device
+            Send(new byte[] { 0 });
+            Thread.Sleep(20);
+            Send(new byte[] { (byte)(ok ? 6 : 21) });
         }
 
         private void ServeApplication(char command)
         {
             switch (command)
             {
+                case 'V':
+                    if (VersionText != null)
+                        Send(Encoding.ASCII.GetBytes(VersionText));
+                    break;
                 case 'I':
                     SendFrame(IdentBody());
                     break;

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using cyvora;
 using cyvora.Utilities;
 using HandheldSimulator;
@@ -27,6 +28,13 @@ namespace cyvora.Tests
                 Assert.False(device.InBootloader);
                 Assert.Equal(sim.PortName, device.PortName);
                 Assert.Matches("^CYV042[0-9A-F]{14}$", device.Serialnumber);
+                device.CleanUp();
+            }
+            using (var sim = new SimulatedHandheld { VersionText = "fw 2.3, built 2026-03-03" })
+            {
+                var device = new HandheldDevice(sim.PortName, 0);
+                Assert.False(device.InBootloader);
+                Assert.True(device.Valid);
                 device.CleanUp();
             }
             using (var sim = new SimulatedHandheld { WrongSerialCrc = true })
@@ -73,6 +81,9 @@ namespace cyvora.Tests
                 var device = new HandheldDevice(sim.PortName, 0);
                 Assert.True(device.SendAutoHandRecognitionParameters(5, 800, 4000));
                 Assert.Equal(new[] { 5f, 800f, 4000f }, sim.Thresholds);
+                sim.SendLimit = 0;
+                var sending = Task.Run(() => device.SendAutoHandRecognitionParameters(5, 800, 4000));
+                Assert.True(sending.Wait(8000) && !sending.Result);
                 device.CleanUp();
             }
         }
@@ -97,6 +108,9 @@ namespace cyvora.Tests
                 Assert.Equal(2 * 1102, device.GetMeasurementRawData()[2].Length);
                 sim.BrokenFrame = 1;
                 Assert.False(device.ExecuteMeasurement(1000));
+                sim.SendLimit = 1000;
+                var measuring = Task.Run(() => device.ExecuteMeasurement(1000));
+                Assert.True(measuring.Wait(8000) && !measuring.Result);
                 device.CleanUp();
             }
         }

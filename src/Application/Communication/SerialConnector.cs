@@ -206,7 +206,7 @@ namespace cyvora
                 return ReadRawData(blockLength);
             }
 
-            return ReadRawDataPiecewise(blockLength);
+            return ReadRawDataPiecewise(blockLength, timeout);
         }
 
         private byte[] ReadMeasurementRawBlocks(int timeout)
@@ -334,12 +334,14 @@ namespace cyvora
             return null;
         }
 
-        private byte[] ReadRawDataPiecewise(UInt16 blockLength, bool withLength = true)
+        private byte[] ReadRawDataPiecewise(UInt16 blockLength, int timeout, bool withLength = true)
         {
             var blockData = new byte[blockLength];
             int actualLength = 0;
             while (blockLength > actualLength)
             {
+                if (!WaitForData(timeout, 1))
+                    return null;
                 actualLength += _serialPort.Read(blockData, actualLength, (blockLength - actualLength) > 1024 ? 1024 : (blockLength - actualLength));
             }
             if (Crc16Ccitt.Instance.ComputeChecksum(blockData) == 0)
@@ -371,6 +373,8 @@ namespace cyvora
         private bool CheckUpdateResult()
         {
             var responce = new byte[2];
+            if (!WaitForData(4000, 2))
+                return false;
             _serialPort.Read(responce, 0, 2);
             Console.WriteLine("checkUpdateResult2: " + responce[0] + " " + responce[1]);
             if (BitConverter.IsLittleEndian)
@@ -477,7 +481,8 @@ namespace cyvora
             Thread.Sleep(100);
 
             byte[] returnData = new byte[14];
-            WaitForData(4000, 14);
+            if (!WaitForData(4000, 14))
+                return false;
             _serialPort.Read(returnData, 0, 14);
             float readDark = BitConverter.ToSingle(returnData, 2);
             float readLower = BitConverter.ToSingle(returnData, 6);

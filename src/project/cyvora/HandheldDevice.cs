@@ -101,7 +101,7 @@ namespace cyvora
 
         public virtual void CleanUp()
         {
-            if (_serialConnector.IsConnected)
+            if (_serialConnector != null && _serialConnector.IsConnected)
             {
                 _serialConnector.Disconnect();
                 _serialConnector.Dispose();
@@ -145,8 +145,8 @@ namespace cyvora
             try
             {
                 DateTime dt;
-                var result = DateTime.TryParseExact(version.timestamp, "ddd MMM dd HH:mm:ss yyyy", null, DateTimeStyles.None, out dt);
-                inBootloader = true;
+                var result = DateTime.TryParseExact(version.timestamp, "ddd MMM dd HH:mm:ss yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out dt);
+                inBootloader = result;
             }
             catch (FormatException)
             {
