@@ -269,7 +269,7 @@ namespace cyvora
             int startTime = System.Environment.TickCount;
             try
             {
-                while (((int)System.Environment.TickCount - startTime) < timeout)
+                while (System.Environment.TickCount - startTime < timeout)
                 {
                     byte[] @byte = this.ReadRawBlock(timeout);
                     resultList.AddRange(@byte);
@@ -379,7 +379,7 @@ namespace cyvora
             Console.WriteLine("checkUpdateResult2: " + responce[0] + " " + responce[1]);
             if (BitConverter.IsLittleEndian)
                 Array.Reverse(responce);
-            if ((int)responce[0] == UpdateOk || (int)responce[1] == UpdateOk)
+            if (responce[0] == UpdateOk || responce[1] == UpdateOk)
                 return true;
             return false;
         }
@@ -413,7 +413,7 @@ namespace cyvora
             EmptyBuffers();
             _serialPort.Write("U");
             var start = DateTime.Now;
-            var duration = ((TimeSpan) (DateTime.Now - start)).TotalMilliseconds;
+            var duration = (DateTime.Now - start).TotalMilliseconds;
             var inBootloaderMode = false;
             var version = new byte[1];
             version[0] = 0;
@@ -423,14 +423,14 @@ namespace cyvora
                 while (_serialPort.BytesToRead >= 1 && !inBootloaderMode && duration < 10000)
                 {
                     _serialPort.Read(version, 0, 1);
-                    duration = ((TimeSpan) (DateTime.Now - start)).TotalMilliseconds;
+                    duration = (DateTime.Now - start).TotalMilliseconds;
                     if (BitConverter.IsLittleEndian)
                         Array.Reverse(version);
 
                     inBootloaderMode = version[0] == IsInBootloader;
                 }
 
-                duration = ((TimeSpan) (DateTime.Now - start)).TotalMilliseconds;
+                duration = (DateTime.Now - start).TotalMilliseconds;
                 Thread.Sleep(25);
             }
             return inBootloaderMode;
@@ -446,7 +446,7 @@ namespace cyvora
                 Thread.Sleep(25);
                 if (timeout > 0)
                 {
-                    var duration = ((TimeSpan)(DateTime.Now - start)).TotalMilliseconds;
+                    var duration = (DateTime.Now - start).TotalMilliseconds;
                     if (duration > timeout)
                         return false;
                 }

@@ -202,7 +202,7 @@ namespace cyvora
                 _handrecognitionBlock.value1_mean,
                 Properties.Settings.Default.hr_limit1_upper / _handrecognitionBlock.value1_mean, 
                 _handrecognitionBlock.value3_mean,
-                _handrecognitionBlock.value3_mean /(float) Properties.Settings.Default.hr_limit3_lower));
+                _handrecognitionBlock.value3_mean / Properties.Settings.Default.hr_limit3_lower));
 
             var validated = true;
 
@@ -238,7 +238,7 @@ namespace cyvora
                 _handrecognitionBlock.value1_mean,
                 Properties.Settings.Default.hr_limit1_upper / _handrecognitionBlock.value1_mean,
                 _handrecognitionBlock.value3_mean,
-                _handrecognitionBlock.value3_mean / (float)Properties.Settings.Default.hr_limit3_lower));
+                _handrecognitionBlock.value3_mean / Properties.Settings.Default.hr_limit3_lower));
 
             var hrValidated = _handrecognitionBlock.value1_mean <= measurementThresholdDark;
             hrValidated &= _handrecognitionBlock.value3_mean >= measurementThresholdBrightLower;
