@@ -57,8 +57,7 @@ namespace cyvora.Utilities
         public static string getApplicationDataPath()
         {
             string AppDataDirectory  = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            string CurrentDirectory  = Path.Combine(AppDataDirectory,Properties.Settings.Default.folder_appdata);
-            return CurrentDirectory;
+            return Path.Combine(AppDataDirectory,Properties.Settings.Default.folder_appdata);
         }
 
         public static string getResourcePathFromApplicationData(string name)

@@ -127,7 +127,7 @@ namespace cyvora
 
             _bootloader = _serialConnector.SetInBooloader();
 
-            return _bootloader ? true : false;
+            return _bootloader;
         }
 
         /// <summary>
@@ -145,8 +145,7 @@ namespace cyvora
             try
             {
                 DateTime dt;
-                var result = DateTime.TryParseExact(version.timestamp, "ddd MMM dd HH:mm:ss yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out dt);
-                inBootloader = result;
+                inBootloader = DateTime.TryParseExact(version.timestamp, "ddd MMM dd HH:mm:ss yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out dt);
             }
             catch (FormatException)
             {
@@ -301,8 +300,7 @@ namespace cyvora
         /// <returns></returns>
         public bool SendAutoHandRecognitionParameters(float dark, float brightLower, float brightUpper)
         {
-            var sw = _serialConnector.SendAutoHandRecognitionParameters(dark, brightLower, brightUpper);
-            if (!sw)
+            if (!_serialConnector.SendAutoHandRecognitionParameters(dark, brightLower, brightUpper))
                 return false;
 
             Trace.WriteLine(string.Format("Successfully sent hand recognition thresholds: {0}, {1}, {2}", dark, brightLower, brightUpper));
