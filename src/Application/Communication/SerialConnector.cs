@@ -244,8 +244,8 @@ namespace cyvora
             {
                 for (int i = 0; i < count; i++)
                 {
-                    byte[] @byte = this.ReadRawBlock(timeout);
-                    resultList.AddRange(@byte);
+                    byte[] block = this.ReadRawBlock(timeout);
+                    resultList.AddRange(block);
                 }
             }
             catch (ArgumentNullException e)
@@ -271,8 +271,8 @@ namespace cyvora
             {
                 while (System.Environment.TickCount - startTime < timeout)
                 {
-                    byte[] @byte = this.ReadRawBlock(timeout);
-                    resultList.AddRange(@byte);
+                    byte[] block = this.ReadRawBlock(timeout);
+                    resultList.AddRange(block);
                 }
                 _serialPort.Write(timeoutCommand);
             }
@@ -372,14 +372,14 @@ namespace cyvora
 
         private bool CheckUpdateResult()
         {
-            var responce = new byte[2];
+            var response = new byte[2];
             if (!WaitForData(4000, 2))
                 return false;
-            _serialPort.Read(responce, 0, 2);
-            Console.WriteLine("checkUpdateResult2: " + responce[0] + " " + responce[1]);
+            _serialPort.Read(response, 0, 2);
+            Console.WriteLine("checkUpdateResult2: " + response[0] + " " + response[1]);
             if (BitConverter.IsLittleEndian)
-                Array.Reverse(responce);
-            if (responce[0] == UpdateOk || responce[1] == UpdateOk)
+                Array.Reverse(response);
+            if (response[0] == UpdateOk || response[1] == UpdateOk)
                 return true;
             return false;
         }
@@ -415,19 +415,19 @@ namespace cyvora
             var start = DateTime.Now;
             var duration = (DateTime.Now - start).TotalMilliseconds;
             var inBootloaderMode = false;
-            var version = new byte[1];
-            version[0] = 0;
+            var answer = new byte[1];
+            answer[0] = 0;
 
             while (!inBootloaderMode && duration < 10000)
             {
                 while (_serialPort.BytesToRead >= 1 && !inBootloaderMode && duration < 10000)
                 {
-                    _serialPort.Read(version, 0, 1);
+                    _serialPort.Read(answer, 0, 1);
                     duration = (DateTime.Now - start).TotalMilliseconds;
                     if (BitConverter.IsLittleEndian)
-                        Array.Reverse(version);
+                        Array.Reverse(answer);
 
-                    inBootloaderMode = version[0] == IsInBootloader;
+                    inBootloaderMode = answer[0] == IsInBootloader;
                 }
 
                 duration = (DateTime.Now - start).TotalMilliseconds;

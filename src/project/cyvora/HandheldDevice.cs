@@ -352,9 +352,9 @@ namespace cyvora
             try
             {
                 GCHandle handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
-                T stuff = (T)Marshal.PtrToStructure(handle.AddrOfPinnedObject(), typeof(T));
+                T structure = (T)Marshal.PtrToStructure(handle.AddrOfPinnedObject(), typeof(T));
                 handle.Free();
-                return stuff;
+                return structure;
             }
             catch (ArgumentNullException e)
             {
